@@ -1,9 +1,11 @@
 // Stand-in for the Crystal Reports runtime (CrystalDecisions.CrystalReports.Engine): a report is a text
 // file with a line "Table NAME" for each table and "Parameter NAME [SUBREPORT]" for each parameter field.
+// Each loaded report holds one of the engine's 75 processing jobs until it is closed.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using CrystalDecisions.Shared;
 
 namespace CrystalDecisions.CrystalReports.Engine
@@ -50,14 +52,25 @@ namespace CrystalDecisions.CrystalReports.Engine
         public Tables Tables { get; } = new Tables();
     }
 
-    public class ReportDocument
+    public class ReportDocument : IDisposable
     {
+        private const int JobLimit = 75;
+        private static int openJobs;
+        private bool loaded;
+
         public Database Database { get; } = new Database();
         public ParameterFields ParameterFields { get; } = new ParameterFields();
 
         public void Load(string filename)
         {
-            foreach (string line in File.ReadAllLines(filename))
+            string[] lines = File.ReadAllLines(filename);
+            if (Interlocked.Increment(ref openJobs) > JobLimit)
+            {
+                Interlocked.Decrement(ref openJobs);
+                throw new InvalidOperationException("The maximum report processing jobs limit has been reached.");
+            }
+            loaded = true;
+            foreach (string line in lines)
             {
                 string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length > 1 && words[0] == "Table")
@@ -69,6 +82,20 @@ namespace CrystalDecisions.CrystalReports.Engine
                     ParameterFields.Add(new ParameterField { Name = words[1], ReportName = words.Length > 2 ? words[2] : "" });
                 }
             }
+        }
+
+        public void Close()
+        {
+            if (loaded)
+            {
+                loaded = false;
+                Interlocked.Decrement(ref openJobs);
+            }
+        }
+
+        public void Dispose()
+        {
+            Close();
         }
 
         public void ExportToDisk(ExportFormatType formatType, string fileName)

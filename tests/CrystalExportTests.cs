@@ -41,6 +41,18 @@ public class CrystalExportTests
     }
 
     [Fact]
+    public void EachExportReleasesItsEngineJobWhetherItSucceedsOrFails()
+    {
+        CrystalExport._CrystalExport export = new CrystalExport();
+        string file = Path.GetTempFileName();
+        for (int i = 0; i <= 75; i++)
+        {
+            export.ExportReport(Sample, "Sales", "db01", true, "", "", file, CrystalExport.ExportType.CSV);
+            Assert.ThrowsAny<IOException>(() => export.ExportReport(Sample, "Sales", "db01", true, "", "", Path.Combine(file, "out.csv"), CrystalExport.ExportType.CSV));
+        }
+    }
+
+    [Fact]
     public void NameAddedTwiceOrNullIsRefused()
     {
         var export = new CrystalExport();

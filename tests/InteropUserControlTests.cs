@@ -47,6 +47,18 @@ public class InteropUserControlTests : IDisposable
     }
 
     [Fact]
+    public void ReloadingOrDisposingReleasesTheReport()
+    {
+        for (int i = 0; i <= 75; i++)
+        {
+            var other = new InteropUserControl();
+            other.LoadReport(CrystalExportTests.Sample, "Sales", "db01", true, "", "");
+            other.LoadReport(CrystalExportTests.Sample, "Sales", "db01", true, "", "");
+            other.Dispose();
+        }
+    }
+
+    [Fact]
     public void ColoursRoundTripThroughOleNumbers()
     {
         control.ForegroundColor = 0x0000FF;

@@ -118,41 +118,51 @@ namespace NewCrystalWrapper
 
             // Create report object and add database connection to each table
             var rpt = new ReportDocument();
-            rpt.Load(reportLocation);
-            // Each table must get the log-on info, because any table that keeps its stored
-            // connection still queries the database the template was saved with.
-            foreach (Table tbl in rpt.Database.Tables)
+            try
             {
-                var li = tbl.LogOnInfo;
-                li.ConnectionInfo = ci;
-                tbl.ApplyLogOnInfo(li);
-            }
-
-            // Add parameters
-            foreach (var kv in parameters)
-            {
-                // This ParameterField is only a holder for the discrete value and is never
-                // attached to the report. The value itself goes into the matching report parameter
-                // further down.
-                var pfd = new ParameterField();
-                pfd.Name = kv.Key;
-                var v = new ParameterDiscreteValue();
-                pfd.CurrentValues.Add(v);
-                v.Value = kv.Value;
-                foreach (dynamic prm in rpt.ParameterFields)
+                rpt.Load(reportLocation);
+                // Each table must get the log-on info, because any table that keeps its stored
+                // connection still queries the database the template was saved with.
+                foreach (Table tbl in rpt.Database.Tables)
                 {
-                    // Only parameters whose ReportName is empty are set, so a subreport parameter
-                    // with the same name is left alone. Names are compared case-insensitively, so
-                    // "StartDate" also matches "STARTDATE".
-                    if ((((object)prm.Name).ToString().ToUpper() == kv.Key.ToUpper()) && (prm.ReportName.Length == 0))
+                    var li = tbl.LogOnInfo;
+                    li.ConnectionInfo = ci;
+                    tbl.ApplyLogOnInfo(li);
+                }
+
+                // Add parameters
+                foreach (var kv in parameters)
+                {
+                    // This ParameterField is only a holder for the discrete value and is never
+                    // attached to the report. The value itself goes into the matching report parameter
+                    // further down.
+                    var pfd = new ParameterField();
+                    pfd.Name = kv.Key;
+                    var v = new ParameterDiscreteValue();
+                    pfd.CurrentValues.Add(v);
+                    v.Value = kv.Value;
+                    foreach (dynamic prm in rpt.ParameterFields)
                     {
-                        prm.CurrentValues.Add(v);
+                        // Only parameters whose ReportName is empty are set, so a subreport parameter
+                        // with the same name is left alone. Names are compared case-insensitively, so
+                        // "StartDate" also matches "STARTDATE".
+                        if ((((object)prm.Name).ToString().ToUpper() == kv.Key.ToUpper()) && (prm.ReportName.Length == 0))
+                        {
+                            prm.CurrentValues.Add(v);
+                        }
                     }
                 }
-            }
 
-            // Process export
-            rpt.ExportToDisk((CrystalDecisions.Shared.ExportFormatType)format, exportFile);
+                // Process export
+                rpt.ExportToDisk((CrystalDecisions.Shared.ExportFormatType)format, exportFile);
+            }
+            finally
+            {
+                // Closing the report releases its engine job and temporary files, whether or not the
+                // export succeeded.
+                rpt.Close();
+                rpt.Dispose();
+            }
         }
 
         #region "COM Interface"

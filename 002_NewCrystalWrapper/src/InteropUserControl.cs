@@ -97,6 +97,10 @@ namespace NewCrystalWrapper
         [DebuggerNonUserCode]
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                CloseReport(CrystalReportViewer1.ReportSource);
+            }
             if (disposing && components != null)
             {
                 components.Dispose();
@@ -337,6 +341,7 @@ namespace NewCrystalWrapper
         /// <param name="password">The password to use if windows authentication is disabled.</param>
         public void LoadReport(string reportLocation, string database, string server, bool useWinAuth, string user, string password)
         {
+            ReportDocument report = null;
             try
             {
                 // Keeps the supplied parameter values when the viewer refreshes, so the user is
@@ -396,7 +401,7 @@ namespace NewCrystalWrapper
                 }
 
                 //load the report from the location
-                ReportDocument report = new ReportDocument();
+                report = new ReportDocument();
                 report.Load(reportLocation);
 
                 //Set the database connection details
@@ -410,10 +415,13 @@ namespace NewCrystalWrapper
                     table.ApplyLogOnInfo(logonInfo);
                 }
 
-                //load the report into the viewer
+                //load the report into the viewer, then close the one it showed before
+                object previous = CrystalReportViewer1.ReportSource;
                 CrystalReportViewer1.ReportSource = report;
+                CloseReport(previous);
 
-                //load the parameters
+                //load the parameters, in place of those of an earlier load
+                CrystalReportViewer1.ParameterFieldInfo.Clear();
                 foreach (KeyValuePair<string, object> parameter in parameters)
                 {
                     ParameterField field = new ParameterField();
@@ -423,8 +431,6 @@ namespace NewCrystalWrapper
                     // so Value still reaches the field.
                     field.CurrentValues.Add(val);
                     val.Value = parameter.Value;
-                    // Each load adds the fields again to the viewer, on top of any fields from an
-                    // earlier load.
                     CrystalReportViewer1.ParameterFieldInfo.Add(field);
                 }
 
@@ -434,11 +440,27 @@ namespace NewCrystalWrapper
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
+                // A report that did not reach the viewer is closed here.
+                if (report != CrystalReportViewer1.ReportSource)
+                {
+                    CloseReport(report);
+                }
                 Exception ex2 = ex;
                 // GetBaseException returns the innermost exception, so the host sees the root
                 // cause rather than any wrapper, and the outer exception's stack trace is lost.
                 // Calling it again returns the same exception.
                 throw ex2.GetBaseException().GetBaseException().GetBaseException();
+            }
+        }
+
+        // Closing a report releases its engine job and temporary files.
+        private static void CloseReport(object reportSource)
+        {
+            ReportDocument report = reportSource as ReportDocument;
+            if (report != null)
+            {
+                report.Close();
+                report.Dispose();
             }
         }
     }
