@@ -167,11 +167,11 @@ namespace NewCrystalWrapper
 
         #region "COM Interface"
         /// <summary>
-        /// This GUID must match InterfaceId, and the DispIds must stay fixed so already-compiled
-        /// late-bound callers keep working.
+        /// The GUID and the DispIds must stay fixed so already-compiled late-bound callers keep
+        /// working.
         /// </summary>
         [ComVisible(true)]
-        [Guid("1198ae84-6e2c-4485-9368-e77b4b0d0418")]
+        [Guid(InterfaceId)]
         public interface _CrystalExport
         {
             [DispId(1)]

@@ -16,17 +16,17 @@ using CrystalDecisions.Windows.Forms;
 namespace NewCrystalWrapper
 {
     /// <summary>
-    /// The class, interface and event GUIDs must match ClassId, InterfaceId and EventsId below;
-    /// changing any one breaks registered hosts that bind to the old identifiers.
+    /// The class, interface and event GUIDs are ClassId, InterfaceId and EventsId below; changing
+    /// any one breaks registered hosts that bind to the old identifiers.
     /// </summary>
-    [Guid("64d73d3b-879d-4ccf-98b6-5734ef605c00")]
+    [Guid(InteropUserControl.ClassId)]
     [ClassInterface(ClassInterfaceType.None)]
     [ComSourceInterfaces("NewCrystalWrapper.InteropUserControl+__InteropUserControl")]
     [DesignerGenerated]
-    [ComClass("64d73d3b-879d-4ccf-98b6-5734ef605c00", "aa26fd94-57c0-4531-b4da-198cc176b908", "278b67cb-705c-41c8-b247-0e1d033b3a0d")]
+    [ComClass(InteropUserControl.ClassId, InteropUserControl.InterfaceId, InteropUserControl.EventsId)]
     public class InteropUserControl : UserControl, InteropUserControl._InteropUserControl
     {
-        [Guid("aa26fd94-57c0-4531-b4da-198cc176b908")]
+        [Guid(InterfaceId)]
         [ComVisible(true)]
         public interface _InteropUserControl
         {
@@ -64,7 +64,7 @@ namespace NewCrystalWrapper
 
         public delegate void DblClickEventHandler();
 
-        [Guid("278b67cb-705c-41c8-b247-0e1d033b3a0d")]
+        [Guid(EventsId)]
         [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
         [ComVisible(true)]
         public interface __InteropUserControl
