@@ -439,17 +439,14 @@ namespace NewCrystalWrapper
             }
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
                 // A report that did not reach the viewer is closed here.
                 if (report != CrystalReportViewer1.ReportSource)
                 {
                     CloseReport(report);
                 }
-                Exception ex2 = ex;
                 // GetBaseException returns the innermost exception, so the host sees the root
                 // cause rather than any wrapper, and the outer exception's stack trace is lost.
-                // Calling it again returns the same exception.
-                throw ex2.GetBaseException().GetBaseException().GetBaseException();
+                throw ex.GetBaseException();
             }
         }
 
