@@ -141,12 +141,12 @@ namespace NewCrystalWrapper
                     var v = new ParameterDiscreteValue();
                     pfd.CurrentValues.Add(v);
                     v.Value = kv.Value;
-                    foreach (dynamic prm in rpt.ParameterFields)
+                    foreach (ParameterField prm in rpt.ParameterFields)
                     {
                         // Only parameters whose ReportName is empty are set, so a subreport parameter
                         // with the same name is left alone. Names are compared case-insensitively, so
                         // "StartDate" also matches "STARTDATE".
-                        if ((((object)prm.Name).ToString().ToUpper() == kv.Key.ToUpper()) && (prm.ReportName.Length == 0))
+                        if ((prm.Name.ToUpper() == kv.Key.ToUpper()) && (prm.ReportName.Length == 0))
                         {
                             prm.CurrentValues.Add(v);
                         }
